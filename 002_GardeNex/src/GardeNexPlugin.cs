@@ -25,7 +25,7 @@ using System.IO;
 
 namespace GardeNex
 {
-    [BepInDependency("com.BraneLor.LormeRio_Core", DependencyFlags.HardDependency)]
+    [BepInDependency("com.BraneLor.LormeRio_Core", BepInDependency.DependencyFlags.HardDependency)]
     [BepInPlugin("com.BraneLor.GardeNex", "GardeNex", "1.0.0")]
     public partial class GardeNexPlugin : BaseUnityPlugin
     {

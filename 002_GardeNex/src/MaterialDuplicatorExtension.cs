@@ -9,7 +9,6 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using MonoMod.RuntimeDetour;
 using LormeRio_Core;
-using LormeRio_Core.DisableSuppress;
 
 
 namespace GardeNex

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace LormeRio_Acrid
+namespace LormeRio_Core
 {
     public static class Helpers
     {
@@ -11,7 +11,7 @@ namespace LormeRio_Acrid
         /// Clones sit under an inactive, scene-persistent holder, so they neither run nor get
         /// destroyed on scene load, yet remain usable as prefabs.
         /// </summary>
-        public static GameObject ClonePrefab(GameObject gameObject)
+        public static GameObject ClonePrefab(this GameObject gameObject)
         {
             if (!prefabHolder)
             {
@@ -91,6 +91,10 @@ namespace LormeRio_Acrid
             }
             return value;
         }
+
+        public static T ThrowIfNull<T>(this T value, int index, string message) where T : class => ThrowIfNull(index, message, value);
+
+        public static T ThrowIfOutOfBounds<T>(this T[] array, int index, string message) where T : class => ThrowIfOutOfBounds(index, message, array, index);
 
         /// <summary>
         /// Wraps any failure in a FieldException that carries the field label, keeping the first
