@@ -46,10 +46,10 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, T value, string description)
             : base(configFile, definition, defaultValue, description)
         {
-            value = defaultValue;
+            this.value = value;
         }
 
         public T Value
@@ -94,11 +94,8 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
-            if (saved.TryGetValue((section, key), out var text) && TryRead(text, typeof(T), out var value))
-            {
-                entry.BoxedValue = value;
-            }
+            var value = saved.TryGetValue((section, key), out var text) && TryRead(text, typeof(T), out var read) ? (T)read : defaultValue;
+            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, value, description);
             entries.Add(entry);
             Save();
             return entry;
