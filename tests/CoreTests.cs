@@ -45,8 +45,9 @@ namespace LormeRio.Tests
                 Assert.Contains("Poison Color = 42FF00FF", text);
                 Assert.Contains("Poison Hold Duration = 1.5", text);
                 Assert.Contains("Console Debug = false", text);
-                Assert.Equal(32, text.Split('\n').Count(l => l.Contains(" = ")));
+                Assert.Equal(34, text.Split('\n').Count(l => l.Contains(" = ")));
                 Assert.Equal(-1f, CorePlugin.Acrid_AshenOne_PoisonGradient_Min.Value);
+                Assert.True(CorePlugin.Engi_AgentBungus_WungusEnabled.Value);
 
                 File.WriteAllText(file, text
                     .Replace("Bile Radiation = true", "Bile Radiation = false")
@@ -76,14 +77,14 @@ namespace LormeRio.Tests
                 Assert.Equal(64f, menu.Icon.rect.width);
                 Assert.Equal(64f, menu.Icon.rect.height);
 
-                var keys = "Skill Color Swapper|Fire Token|Fire : Cloth|Fire : Crystal|Ice Token|Ice : Cloth|Ice : Crystal|Lightning Token|Lightning : Cloth|Lightning : Crystal|Earth Token|Earth : Cloth|Earth : Crystal|Water Token|Water : Cloth|Water : Crystal|Blood Token|Blood : Cloth|Blood : Crystal|Wing Animation|Open Wing Speed|Start Wing Flap Speed|Bile Radiation|Poison Color|Poison Hold Duration|White Offset at Default|Poison Offset at Default|White Offset in Poison State|Poison Offset in Poison State|MeshSwapper|Glitch Particles|Console Debug";
+                var keys = "Skill Color Swapper|Fire Token|Fire : Cloth|Fire : Crystal|Ice Token|Ice : Cloth|Ice : Crystal|Lightning Token|Lightning : Cloth|Lightning : Crystal|Earth Token|Earth : Cloth|Earth : Crystal|Water Token|Water : Cloth|Water : Crystal|Blood Token|Blood : Cloth|Blood : Crystal|Wing Animation|Open Wing Speed|Start Wing Flap Speed|Wungus Mode|Mushroom Particles|Bile Radiation|Poison Color|Poison Hold Duration|White Offset at Default|Poison Offset at Default|White Offset in Poison State|Poison Offset in Poison State|MeshSwapper|Glitch Particles|Console Debug";
                 Assert.Equal(keys, string.Join("|", menu.Options.Select(o => o.Entry.Definition.Key)));
                 Assert.Same(CorePlugin.Artificer_AstroDeus_Enabled, menu.Options[0].Entry);
-                Assert.Same(CorePlugin.ConsoleDebug_Enabled, menu.Options[31].Entry);
+                Assert.Same(CorePlugin.ConsoleDebug_Enabled, menu.Options[33].Entry);
                 Assert.IsType<ColorOption>(menu.Options[2]);
                 Assert.IsType<StringInputFieldOption>(menu.Options[16]);
                 Assert.IsType<FloatFieldOption>(menu.Options[20]);
-                var slider = Assert.IsType<StepSliderOption>(menu.Options[25]);
+                var slider = Assert.IsType<StepSliderOption>(menu.Options[27]);
                 Assert.Equal((-3f, 3f, 0.01f), (slider.Config.min, slider.Config.max, slider.Config.increment));
             }
         }

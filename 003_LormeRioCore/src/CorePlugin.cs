@@ -28,6 +28,7 @@ namespace LormeRio_Core
             // the skin sections are listed ahead of it.
             Artificer_AstroDeus();
             Acolyte_MarkedCarapase();
+            Engi_AgentBungus();
             Acrid_AshenOne();
             Merc_NullPointer();
 
