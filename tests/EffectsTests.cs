@@ -60,14 +60,14 @@ namespace LormeRio.Tests
         }
 
         [Fact]
-        public void BileGlowStaysWithBileRadiationOff()
+        public void NoBileGlowWithBileRadiationOff()
         {
             using (new Pack(Setting("Acrid_AshenOne|Bile Radiation", "false")))
             {
                 var acrid = Pack.Spawn(Pack.Body("CrocoBody"));
                 Pack.UseSkill(acrid, "CROCO_SPECIAL_NAME");
                 Frame.Run(10);
-                Assert.Equal((-1f, 0.16f), Glow(acrid));
+                Assert.Empty(Pack.Model(acrid).GetComponent<CharacterModel>().temporaryOverlays);
             }
         }
 

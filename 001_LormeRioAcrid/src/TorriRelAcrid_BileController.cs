@@ -69,16 +69,18 @@ namespace LormeRio_Acrid
             characterModel = GetComponentInParent<CharacterModel>();
 
             SetVariableFromConfig();
-            // Register runs before ConsoleDebug is read from config, so its debug messages use the
-            // default false here.
-            Register();
 
             if (!CorePlugin.Acrid_AshenOne_Enabled.Value)
             {
-                // Disabling stops FixedUpdate, but the coroutine keeps running, so the overlay and
-                // the skill hook are still set up.
+                // Disabling stops FixedUpdate, and the coroutine ends here, so neither the overlay
+                // nor the skill hook is set up.
                 this.enabled = false;
+                yield break;
             }
+
+            // Register runs before ConsoleDebug is read from config, so its debug messages use the
+            // default false here.
+            Register();
 
             ConsoleDebug = CorePlugin.ConsoleDebug_Enabled.Value;
 
