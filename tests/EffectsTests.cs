@@ -105,6 +105,8 @@ namespace LormeRio.Tests
                 Pack.UseSkill(mage, "MAGE_PRIMARY_FIRE_NAME");
                 Frame.Run(10);
                 Assert.Equal(Color.white, Crystal(mage));
+                // The bundle's own material stays on the renderer: nothing was copied.
+                Assert.Same(GardeNex.GardeNexPlugin.assetBundle.LoadAsset<Material>("Assets/Skins/SkinAsset/Vanilla/LormeRio/NeoArti2/TorriRelArti2Crystal.mat"), Pack.Part(mage, "MageMesh").GetComponent<Renderer>().sharedMaterial);
             }
         }
 

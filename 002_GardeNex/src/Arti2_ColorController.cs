@@ -39,8 +39,13 @@ namespace GardeNex
             for (int i = 0; i < 15; i++)
                 yield return null;
 
+            // With the swapper off, Start ends here: no material is copied and no skill hook is
+            // added.
             if (!CorePlugin.Artificer_AstroDeus_Enabled.Value)
+            {
                 this.enabled = false;
+                yield break;
+            }
 
             ConsoleDebug = CorePlugin.ConsoleDebug_Enabled.Value;
             characterModel = GetComponentInParent<CharacterModel>();
