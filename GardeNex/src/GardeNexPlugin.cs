@@ -327,46 +327,46 @@ namespace GardeNex
                             // must keep at least 5 children under its root, and each chain must be
                             // 7 levels below that, or GetChild throws.
                             c.newBones.Add(t);
-                            c.newBones.Add(t.GetChild((int)4));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
+                            c.newBones.Add(t.GetChild(4));
+                            c.newBones.Add(t.GetChild(4).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3));
+                            c.newBones.Add(t.GetChild(3).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2));
+                            c.newBones.Add(t.GetChild(2).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1));
+                            c.newBones.Add(t.GetChild(1).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
                         }).WithComponent<AddDynamicColliders>(c =>
                         {
                             // Names the spawned pelvis addon by its path under the model. This
@@ -393,8 +393,8 @@ namespace GardeNex
                             // child's child 0. The prefab therefore needs at least two children at
                             // its root.
                             c.newBones.Add(t);
-                            c.newBones.Add(t.GetChild((int)1));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0));
+                            c.newBones.Add(t.GetChild(1));
+                            c.newBones.Add(t.GetChild(1).GetChild(0));
                         })
                     },
                     new SkinDefParams.GameObjectActivation()
@@ -561,46 +561,46 @@ namespace GardeNex
                             // The bone chain must match the in-game builder exactly: 41 bones, the
                             // root first, then children 4 through 0, each 8 deep.
                             c.newBones.Add(t);
-                            c.newBones.Add(t.GetChild((int)4));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)4).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)3).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)2).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
-                            c.newBones.Add(t.GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0).GetChild((int)0));
+                            c.newBones.Add(t.GetChild(4));
+                            c.newBones.Add(t.GetChild(4).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(4).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3));
+                            c.newBones.Add(t.GetChild(3).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(3).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2));
+                            c.newBones.Add(t.GetChild(2).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(2).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1));
+                            c.newBones.Add(t.GetChild(1).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(1).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
+                            c.newBones.Add(t.GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0).GetChild(0));
                         }).WithComponent<AddDynamicColliders>(c =>
                         {
                             c.paths.Add("MageArmature/ROOT/base/pelvis/PelvisAddon");
@@ -622,8 +622,8 @@ namespace GardeNex
 
                             // Same three-bone hat chain as in the in-game skin.
                             c.newBones.Add(t);
-                            c.newBones.Add(t.GetChild((int)1));
-                            c.newBones.Add(t.GetChild((int)1).GetChild((int)0));
+                            c.newBones.Add(t.GetChild(1));
+                            c.newBones.Add(t.GetChild(1).GetChild(0));
                         })
                     },
                 };
