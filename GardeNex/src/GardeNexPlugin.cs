@@ -219,7 +219,6 @@ namespace GardeNex
         private static SkinDef CreateMageBodyTorriRelArtificer2SkinDefSkin(GameObject mdl, ModelSkinController skinController)
         {
             var renderers = mdl.GetComponentsInChildren<Renderer>(true);
-            var lights = mdl.GetComponentsInChildren<Light>(true);
 
             // These paths are collected from the model as it is, before any prefab is spawned.
             // Each InsertBones gets this list, so only the body's original skinned renderers are
@@ -477,7 +476,6 @@ namespace GardeNex
         private static SkinDef CreateMageBodyTorriRelArtificer2SkinDefLobbySkin(GameObject mdl, ModelSkinController skinController)
         {
             var renderers = mdl.GetComponentsInChildren<Renderer>(true);
-            var lights = mdl.GetComponentsInChildren<Light>(true);
 
             var skinnedRendererPaths = new List<string>();
             foreach (var renderer in renderers)

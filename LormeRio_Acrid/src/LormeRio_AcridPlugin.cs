@@ -91,7 +91,6 @@ namespace LormeRio_Acrid
         {
             // Includes inactive children so hidden renderers can still be found by name.
             var renderers = mdl.GetComponentsInChildren<Renderer>(true);
-            var lights = mdl.GetComponentsInChildren<Light>(true);
 
             List<string> skinnedRendererPaths = new List<string>();
             foreach (var renderer in renderers)

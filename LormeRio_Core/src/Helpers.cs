@@ -121,7 +121,7 @@ namespace LormeRio_Core
     {
         public void Awake()
         {
-            this.name = this.name.Substring(0, this.name.Length - "(Clone)".Length - 0);
+            this.name = this.name.Substring(0, this.name.Length - "(Clone)".Length);
         }
     }
 

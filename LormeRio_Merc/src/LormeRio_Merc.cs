@@ -95,8 +95,7 @@ namespace LormeRio_Merc
                 mat.SetTexture("_MainTex", null);
                 mat.SetColor("_Color", new Color(5f / 255f, 5f / 255f, 5f / 255f, 1f));
                 mat.SetColor("_VertColor", new Color(138f / 255f, 236f / 255f, 1f, 1f));
-                // 2f / 5f is 0.4.
-                mat.SetFloat("_EmPower", 2f / 5f);
+                mat.SetFloat("_EmPower", 0.4f);
                 mat.SetFloat("_EmBoost", 30f);
                 mat.SetFloat("_GradientWidth", 1.26f);
                 mat.SetFloat("_GradientSmoothness", 3f);
@@ -152,12 +151,12 @@ namespace LormeRio_Merc
                 mat.renderQueue = refMat.renderQueue;
                 mat.SetColor("_Color", new Color(5f / 255f, 5f / 255f, 5f / 255f, 1f));
                 mat.SetColor("_VertColor", new Color(138f / 255f, 236f / 255f, 1f, 1f));
-                mat.SetFloat("_EmPower", 2f / 5f);
+                mat.SetFloat("_EmPower", 0.4f);
                 mat.SetFloat("_EmBoost", 30f);
                 mat.SetFloat("_GradientWidth", 3.45f);
-                // 1f / 2f is 0.5. This head material also differs from the body wireframe in
-                // _GradientWidth (3.45 against 1.26) and keeps its _MainTex.
-                mat.SetFloat("_GradientSmoothness", 1f / 2f);
+                // This head material differs from the body wireframe in _GradientWidth (3.45
+                // against 1.26) and _GradientSmoothness, and keeps its _MainTex.
+                mat.SetFloat("_GradientSmoothness", 0.5f);
                 mat.SetColor("_EmColor", new Color(3f / 255f, 6f / 255f, 19f / 255f, 1f));
             }
 
@@ -316,7 +315,6 @@ namespace LormeRio_Merc
             skin.rootObject = mdl;
 
             var renderers = mdl.GetComponentsInChildren<Renderer>(true);
-            var lights = mdl.GetComponentsInChildren<Light>(true);
 
             Helpers.TryCatchThrow("Icon", () =>
             {
@@ -386,7 +384,7 @@ namespace LormeRio_Merc
                         gameObject = Helpers.ThrowIfNull(4, "There is no renderer at path \"MercArmature/ROOT/base/stomach/chest/neck/head\"", mdl.transform.Find("MercArmature/ROOT/base/stomach/chest/neck/head")).gameObject,
                         shouldActivate = false,
                         spawnPrefabOnModelObject = true,
-                        localPosition = new Vector3(0f, 102f/1000f, 0f),
+                        localPosition = new Vector3(0f, 0.102f, 0f),
                         localRotation = new Vector3(0f, 0f, 0f),
                         localScale = new Vector3(0.01f, 0.01f, 0.01f),
                         prefab = Helpers.ClonePrefab(assetBundle.LoadAsset<GameObject>("Assets/Skins/SkinAsset/Vanilla/LormeRio/NeoMerc/Prefab/MercHeadParticles.prefab")),

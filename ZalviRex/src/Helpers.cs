@@ -138,7 +138,7 @@ namespace ZalviRex
         {
             string name = this.name;
             string suffixToRemove = "(Clone)";
-            int chopLength = name.Length - suffixToRemove.Length - 0;
+            int chopLength = name.Length - suffixToRemove.Length;
             this.name = name.Substring(0, chopLength);
         }
     }

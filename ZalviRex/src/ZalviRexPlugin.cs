@@ -145,7 +145,6 @@ namespace ZalviRex
             // The true argument includes inactive renderers, which matters because some target
             // meshes, such as the scarf, may start disabled.
             var renderers = mdl.GetComponentsInChildren<Renderer>(true);
-            var lights = mdl.GetComponentsInChildren<Light>(true);
             
             SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
            SkinDefParams skinParams = ScriptableObject.CreateInstance<SkinDefParams>();
