@@ -22,10 +22,10 @@ namespace GardeNex
         private List<Material> instantiatedMaterials = new List<Material>();
 
         // Animation state
-        private float transitionProgress = 1f;
         /// <summary>
         /// A transitionProgress of 1 means idle, so no lerping happens until a skill triggers.
         /// </summary>
+        private float transitionProgress = 1f;
         private float transitionDuration = 0.25f;
         private float holdTimer = 20f;
         private bool isHolding;

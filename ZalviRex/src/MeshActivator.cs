@@ -125,7 +125,7 @@ namespace ZalviRex
                 Debug.LogWarning($"[MeshActivator] '{reference.name}' has no SkinnedMeshRenderer to copy bones from.", this);
             }
 
-            // 1. Resolve material: prioritize Addressables path, fallback to inspector reference
+            // 1. Resolve material: the inspector reference first, then the Addressables path
             Material resolvedMaterial = customRendererInfo.material;
             // Addressables are only consulted when no direct material is set, and the load blocks
             // the main thread.
