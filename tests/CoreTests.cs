@@ -95,11 +95,11 @@ namespace LormeRio.Tests
             using (new Pack(loadContent: false))
             {
                 var rules = CorePlugin.GetArtificerElementRules();
-                Assert.Equal("_FIRE _MAGEFLAME _ICE _MAGEICE _LIGHTNING _ALT _ROCK _WATER _MAGEBLOOD", string.Join(" ", rules.Select(r => r.SkillPrefix)));
-                Assert.Equal(CorePlugin.Artificer_AstroDeus_FireColorCloth.Value, rules[1].SkinCloth);
-                Assert.Equal(CorePlugin.Artificer_AstroDeus_FireColorCrystal.Value, rules[1].SkinJetpack);
-                Assert.Equal(CorePlugin.Artificer_AstroDeus_WaterColorCrystal.Value, rules[7].SkinJetpack);
-                Assert.Equal(CorePlugin.Artificer_AstroDeus_BloodColorCloth.Value, rules[8].SkinCloth);
+                Assert.Equal("_FIRE _MAGEFLAME _ICE _MAGEICE _LIGHTNING _ALT _ROCK _WATER _MAGEBLOOD", string.Join(" ", rules.Select(r => r.Keyword)));
+                Assert.Equal(CorePlugin.Artificer_AstroDeus_FireColorCloth.Value, rules[1].Cloth);
+                Assert.Equal(CorePlugin.Artificer_AstroDeus_FireColorCrystal.Value, rules[1].Crystal);
+                Assert.Equal(CorePlugin.Artificer_AstroDeus_WaterColorCrystal.Value, rules[7].Crystal);
+                Assert.Equal(CorePlugin.Artificer_AstroDeus_BloodColorCloth.Value, rules[8].Cloth);
 
                 CorePlugin.Artificer_AstroDeus_FireToken.Value = " _EMBER , ,_ASH,,";
                 CorePlugin.Artificer_AstroDeus_IceToken.Value = "   ";
@@ -107,8 +107,8 @@ namespace LormeRio.Tests
                 CorePlugin.Artificer_AstroDeus_RockToken.Value = ",";
                 CorePlugin.Artificer_AstroDeus_WaterToken.Value = "_ASH";
                 rules = CorePlugin.GetArtificerElementRules();
-                Assert.Equal("_EMBER _ASH _ASH _MAGEBLOOD", string.Join(" ", rules.Select(r => r.SkillPrefix)));
-                Assert.Equal(CorePlugin.Artificer_AstroDeus_WaterColorCloth.Value, rules[2].SkinCloth);
+                Assert.Equal("_EMBER _ASH _ASH _MAGEBLOOD", string.Join(" ", rules.Select(r => r.Keyword)));
+                Assert.Equal(CorePlugin.Artificer_AstroDeus_WaterColorCloth.Value, rules[2].Cloth);
             }
         }
     }

@@ -728,11 +728,11 @@ namespace GardeNex
             {
                 // An ElementException inside the FieldException means one array element failed.
                 // Its Index is that element's position in the field's array.
-                if (e.InnerException is ElementException ef)
+                if (e.InnerException is ElementException elementException)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {ef.Index}");
-                    InstanceLogger.LogWarning(ef.Message);
+                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+                    InstanceLogger.LogWarning(elementException.Message);
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
@@ -778,11 +778,11 @@ namespace GardeNex
             }
             catch (FieldException e)
             {
-                if (e.InnerException is ElementException ef)
+                if (e.InnerException is ElementException elementException)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" lobby skin to \"{bodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {ef.Index}");
-                    InstanceLogger.LogWarning(ef.Message);
+                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+                    InstanceLogger.LogWarning(elementException.Message);
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else

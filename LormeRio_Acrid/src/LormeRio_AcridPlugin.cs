@@ -231,14 +231,14 @@ namespace LormeRio_Acrid
         private static void AddCrocoBodyTorriRelAcridSkinDefSkin()
         {
             var BodyName = "CrocoBody";
-            var SkinNameToken = "TorriRelAcridSkinDef";
+            var SkinName = "TorriRelAcridSkinDef";
 
             var bodyPrefab = BodyCatalog.FindBodyPrefab(BodyName);
             // Logs a warning and returns instead of throwing, so a missing body does not stop the
             // plugin.
             if (!bodyPrefab)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{SkinNameToken}\" skin because \"{BodyName}\" doesn't exist");
+                InstanceLogger.LogWarning($"Failed to add \"{SkinName}\" skin because \"{BodyName}\" doesn't exist");
                 return;
             }
 
@@ -247,7 +247,7 @@ namespace LormeRio_Acrid
                 var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 if (!modelLocator)
                 {
-                    InstanceLogger.LogWarning($"Failed to add \"{SkinNameToken}\" skin to \"{BodyName}\" because it doesn't have \"ModelLocator\" component");
+                    InstanceLogger.LogWarning($"Failed to add \"{SkinName}\" skin to \"{BodyName}\" because it doesn't have \"ModelLocator\" component");
                     return;
                 }
 
@@ -255,7 +255,7 @@ namespace LormeRio_Acrid
                 var skinController = mdl ? mdl.GetComponent<ModelSkinController>() : null;
                 if (!skinController)
                 {
-                    InstanceLogger.LogWarning($"Failed to add \"{SkinNameToken}\" skin to \"{BodyName}\" because it doesn't have \"ModelSkinController\" component");
+                    InstanceLogger.LogWarning($"Failed to add \"{SkinName}\" skin to \"{BodyName}\" because it doesn't have \"ModelSkinController\" component");
                     return;
                 }
 
@@ -271,21 +271,21 @@ namespace LormeRio_Acrid
                 // index passed to the ThrowIf helpers.
                 if (ex.InnerException is ElementException elementException)
                 {
-                    InstanceLogger.LogWarning($"Failed to add \"{SkinNameToken}\" skin to \"{BodyName}\"");
+                    InstanceLogger.LogWarning($"Failed to add \"{SkinName}\" skin to \"{BodyName}\"");
                     InstanceLogger.LogWarning($"Field causing issue: {ex.Message}, element: {elementException.Index}");
                     InstanceLogger.LogWarning(elementException.Message);
                     InstanceLogger.LogError(ex.InnerException);
                 }
                 else
                 {
-                    InstanceLogger.LogWarning($"Failed to add \"{SkinNameToken}\" skin to \"{BodyName}\"");
+                    InstanceLogger.LogWarning($"Failed to add \"{SkinName}\" skin to \"{BodyName}\"");
                     InstanceLogger.LogWarning($"Field causing issue: {ex.Message}");
                     InstanceLogger.LogError(ex.InnerException);
                 }
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{SkinNameToken}\" skin to \"{BodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{SkinName}\" skin to \"{BodyName}\"");
                 InstanceLogger.LogError(ex);
             }
         }

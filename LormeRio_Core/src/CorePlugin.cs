@@ -352,7 +352,7 @@ namespace LormeRio_Core
 
         /*---------------------------------------------------------------------------CORE---------------------------------------------------------------------------*/
 
-        public static (string SkillPrefix, Color SkinCloth, Color SkinJetpack)[] GetArtificerElementRules()
+        public static (string Keyword, Color Cloth, Color Crystal)[] GetArtificerElementRules()
         {
             var rules = new List<(string, Color, Color)>();
             // A local helper that appends to the shared rules list, so every element contributes
@@ -373,8 +373,7 @@ namespace LormeRio_Core
                     // An entry made only of spaces is empty once trimmed and is skipped.
                     if (!string.IsNullOrEmpty(trimmed))
                     {
-                        // The tuple field names come from the return type. The crystal colour
-                        // fills the SkinJetpack slot.
+                        // The tuple field names come from the return type.
                         rules.Add((trimmed, clothConfig.Value, crystalConfig.Value));
                     }
                 }

@@ -501,11 +501,11 @@ namespace LormeRio_Merc
             }
             catch(FieldException e)
             {
-                if(e.InnerException is ElementException ie)
+                if(e.InnerException is ElementException elementException)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{SkinName}\" skin to \"{BodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {ie.Index}");
-                    InstanceLogger.LogWarning($"{ie.Message}");
+                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+                    InstanceLogger.LogWarning($"{elementException.Message}");
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
@@ -535,7 +535,7 @@ namespace LormeRio_Merc
         [Header("References")]
         [SerializeField] private Mesh[] AltMeshes;
 
-        private int oldindex = -1;
+        private int previousIndex = -1;
         private int currentIndex = -1;
         private SkinnedMeshRenderer ContainedRenderer;
 
@@ -576,10 +576,10 @@ namespace LormeRio_Merc
                     do
                     {
                         randomIndex = UnityEngine.Random.Range(0, AltMeshes.Length);
-                    } while (randomIndex == currentIndex || (AltMeshes.Length > 2 && randomIndex == oldindex));
-                    // Shift the history before storing the new pick, so oldindex always holds the
-                    // mesh shown just before the current one.
-                    oldindex = currentIndex;
+                    } while (randomIndex == currentIndex || (AltMeshes.Length > 2 && randomIndex == previousIndex));
+                    // Shift the history before storing the new pick, so previousIndex always holds
+                    // the mesh shown just before the current one.
+                    previousIndex = currentIndex;
                     currentIndex = randomIndex;
 
                     ContainedRenderer.sharedMesh = AltMeshes[currentIndex];

@@ -336,11 +336,11 @@ namespace ZalviRex
             { 
                 // An ElementException inside a FieldException carries both the failing field
                 // (outer message) and the array position (Index).
-                if (e.InnerException is ElementException e2)
+                if (e.InnerException is ElementException elementException)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {e2.Index}");
-                    InstanceLogger.LogWarning(e2.Message);                
+                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+                    InstanceLogger.LogWarning(elementException.Message);                
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else 
@@ -435,8 +435,8 @@ namespace ZalviRex
         {
             try
             {
-                var h = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(key);
-                return h.WaitForCompletion();
+                var handle = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(key);
+                return handle.WaitForCompletion();
             }
             catch (System.Exception e)
             {
